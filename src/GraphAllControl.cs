@@ -1,0 +1,297 @@
+using System;
+using System.Configuration.Install;
+using System.ServiceProcess;
+using System.Diagnostics;
+using System.Threading;
+using Microsoft.Win32;
+
+
+namespace PawzGraphAll
+{
+    public class GraphAllControl
+    {
+        public int java_pid = 0;
+        public Process java_process = null;
+
+        public int start()
+        {
+            EventLog eventLog1 = new EventLog();
+            eventLog1.Source = "PawzGraphAllServer";
+            eventLog1.Log = "Application";
+
+            char dq = Convert.ToChar("\"");
+            string exefile = "";
+            string javapath = "";
+            RegistryKey rkey;
+            rkey = Registry.LocalMachine;
+            rkey = rkey.OpenSubKey(@"SOFTWARE\AlvoVel\PAWZserver");
+            object odir = rkey.GetValue("InstallDirectory");
+            object ovalue = rkey.GetValue("JavaHomeDirectory");
+            rkey.Close();
+            string installpath = odir.ToString();
+            string installpath1;
+            string installpath0; ;
+            if (installpath.EndsWith(@"\"))
+            {
+                installpath0 = installpath.Substring(0, installpath.Length - 1);
+                installpath1 = dq + installpath0 + dq;
+            }
+            else
+                installpath1 = dq + odir.ToString() + dq;
+
+            if (ovalue != null)
+                javapath = ovalue.ToString();
+
+            int len;
+            if (javapath.Length == 0)
+                exefile = "java.exe";
+            else
+            {
+                len = javapath.Length;
+                if (len > 1)
+                {
+                    if (javapath[len - 1].Equals(Convert.ToChar(@"\")))
+                        exefile = ovalue.ToString() + @"bin\java.exe";
+                    else
+                        exefile = ovalue.ToString() + @"\bin\java.exe";
+                }
+            }
+
+            if (exefile.Length == 0)
+                exefile = "java.exe";
+
+            java_pid = 0;
+            string sArguments = build_arguments(installpath1);
+
+            eventLog1.WriteEntry("Starting...,  " + exefile + " " + sArguments, EventLogEntryType.Information, 1);
+
+            ProcessStartInfo processStartInfo = new ProcessStartInfo(@exefile);
+            processStartInfo.Arguments = sArguments;
+            processStartInfo.RedirectStandardOutput = true;
+            processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            processStartInfo.UseShellExecute = false;
+
+            java_process = Process.Start(processStartInfo);
+
+            java_pid = java_process.Id;
+
+            eventLog1.WriteEntry("Started java, pid: " + java_pid, EventLogEntryType.Information, 2);
+            if (java_process.HasExited)
+            {
+
+                eventLog1.WriteEntry("java unable to start, stopping service... " + "exit code: " + java_process.ExitCode);
+                eventLog1.Close();
+                eventLog1 = null;
+                return 0;
+            }
+            eventLog1.Close();
+            eventLog1 = null;
+
+            Thread javaStdOut = new Thread(new ThreadStart(readStdOut));
+            javaStdOut.Start();
+
+            Thread monitorProc = new Thread(new ThreadStart(monitorJava));
+            monitorProc.Start();
+            return 1;
+        }
+
+        public int stop()
+        {
+            EventLog eventLog1 = new EventLog();
+            eventLog1.Source = "PawzGraphAllServer";
+            eventLog1.Log = "Application";
+
+            if (java_pid <= 0)
+            {
+                return 1;
+            }
+            Process catproc;
+            try
+            {
+                catproc = Process.GetProcessById(java_pid);
+                if (catproc == null)
+                {
+                    eventLog1.WriteEntry("Unable to stop child process, pid " + java_pid, EventLogEntryType.Warning, 6);
+                    eventLog1 = null;
+                    return 1;
+                }
+            }
+            catch (Exception e)
+            {
+                eventLog1.WriteEntry("Unable to access child process, pid " + java_pid + " " + e.ToString(), EventLogEntryType.Warning, 6);
+                java_pid = 0;
+                eventLog1 = null;
+                return 1;
+            }
+
+            int pid = 0;
+            try
+            {
+                catproc.Kill();
+                pid = java_pid;
+                Thread.Sleep(500);
+                if (catproc.HasExited)
+                {
+                    eventLog1.WriteEntry("Stopped child process, pid " + pid, EventLogEntryType.Information, 5);
+                }
+                else
+                {
+                    eventLog1.WriteEntry("Unable to stop child process, pid " + pid + " ExitCode: " + catproc.ExitCode, EventLogEntryType.Warning, 6);
+                }
+            }
+            catch (Exception e)
+            {
+                eventLog1.WriteEntry("Stop process, pid " + pid + " failed,  " + e.Message, EventLogEntryType.Warning, 7);
+            }
+            eventLog1 = null;
+            return 1;
+        }
+
+
+        public string build_classpath(string installpath)
+        {
+            string sClassPath = String.Empty;
+            return sClassPath;
+        }
+
+
+        public string build_arguments(string installpath)
+        {
+            char dq = Convert.ToChar("\"");
+
+            string sArguments = String.Empty;
+            string sJavaHeap = String.Empty;
+            string sWebDirectory = String.Empty;
+            string sRawDataFile = String.Empty;
+            string sLogFile = String.Empty;
+            string sWriteFile = String.Empty;
+
+            string sGraphallServerJar;
+            string sClass = "com.alvovel.pawz.graphall.server.ServerMain";
+
+            string dir = installpath;
+            string sReceiveDataPort = String.Empty;
+            string sSendDataPort = String.Empty;
+
+            sGraphallServerJar = @dir + "\\jar\\graphallserver.jar";
+
+            RegistryKey rkey;
+            rkey = Registry.LocalMachine;
+            rkey = rkey.OpenSubKey(@"SOFTWARE\AlvoVel\PAWZserver");
+
+
+
+            object value1 = rkey.GetValue("Max Heap Size\\0");
+            object value2 = rkey.GetValue("Port_Graphall");
+            object value3 = rkey.GetValue("WebDirectory");
+            object value4 = rkey.GetValue("RawDataDirectory");
+            object value5 = rkey.GetValue("LogDirectory");
+            object value6 = rkey.GetValue("Port_PAWZ");
+
+            rkey.Close();
+
+            if (value1 != null)
+                sJavaHeap = value1.ToString();
+
+            if (value4 != null)
+            {
+                if (value4.ToString().IndexOf(' ') > 0)
+                    sRawDataFile = dq + value4.ToString() + dq;
+                else
+                    sRawDataFile = value4.ToString();
+            }
+                
+            if (value3 != null)
+            {
+                if (value3.ToString().IndexOf(' ') > 0)
+                    sWebDirectory = dq + value3.ToString() + dq;
+                else
+                    sWebDirectory = value3.ToString();
+            }
+                
+
+            if(value5 != null)
+            {
+                string StartTime = string.Format("{0:ddMMMyyyyMMM}", DateTime.Now);
+                sLogFile = value5.ToString() + "\\PAWZgraphall_Java_LOG_" + StartTime + ".txt";
+
+                if (sLogFile.IndexOf(' ') > 0)
+                    sLogFile = dq + sLogFile + dq;
+            }
+            else
+                sLogFile = "C:\\pawz_graph_all.txt";
+
+            
+            sWriteFile = @dir + "\\pawz-server.txt";
+
+            if(value2 != null)
+                sReceiveDataPort = value2.ToString();
+            else
+                sReceiveDataPort = "2105";
+
+            if (value6 != null)
+                sSendDataPort = value6.ToString();
+            else
+                sSendDataPort = "1661";
+
+
+
+            sArguments = @sJavaHeap + "   -cp " + @sGraphallServerJar + "  " + sClass + "  " + sRawDataFile + "  " + sWebDirectory + "  " + sLogFile + "  " + sWriteFile + "  " + sReceiveDataPort + "  " + sSendDataPort;
+
+            return sArguments;
+        }
+
+        public void monitorJava()
+        {
+            try
+            {
+                while(java_process.HasExited == false)
+                {
+                    Thread.Sleep(1000);
+                }
+
+                if (java_process.HasExited)
+                {
+                    System.ServiceProcess.ServiceController ctrl = new System.ServiceProcess.ServiceController("PAWZGraphAll");
+                    string status = ctrl.Status.ToString();
+                    ctrl = null;
+                    if (status.Equals("Stopped") || status.Equals("Stopping"))
+                    {
+                        java_pid = 0;
+                        return;
+                    }
+
+
+                    EventLog eventLog1 = new EventLog();
+                    eventLog1.Source = "PawzGraphAllServer";
+                    eventLog1.Log = "Application";
+                    eventLog1.WriteEntry("graphall child java, pid " + java_pid + " has exited. stopping service... ", EventLogEntryType.Warning, 3);
+                    java_pid = 0;
+                    eventLog1.Close();
+                    eventLog1 = null;
+
+                    System.ServiceProcess.ServiceController sc1 = new System.ServiceProcess.ServiceController("PAWZGraphAll");
+                    sc1.Stop();
+                    sc1.Close();
+                }
+            }
+            catch (Exception) { }
+        }
+
+        public void readStdOut()
+        {
+            try
+            {
+                while (java_process.StandardOutput.ReadLine() != null)
+                {
+                    if (java_process.HasExited)
+                        return;
+                    Thread.Sleep(1000);
+                    if (java_process.HasExited)
+                        return;
+                }
+            }
+            catch (Exception) { }
+        }
+    }
+}
