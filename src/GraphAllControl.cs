@@ -286,7 +286,6 @@ namespace PawzGraphAll
                 {
                     if (java_process.HasExited)
                         return;
-                    Thread.Sleep(1000);
                     if (java_process.HasExited)
                         return;
                 }

@@ -58,6 +58,23 @@ namespace PawzGraphAll
         }
 
         [Fact]
+        public void OutputIsDrainedAsFastAsTheServerWritesIt()
+        {
+            string home = root + "/tests/bin/chatty";
+            Directory.CreateDirectory(home + "/bin");
+            File.Delete(home + "/done");
+            File.WriteAllText(home + "/bin/java.exe", "#!/bin/sh\nseq 20000\ntouch " + home + "/done\nexec sleep 60\n");
+            Process.Start(new ProcessStartInfo("/bin/chmod", "+x " + home + "/bin/java.exe") { UseShellExecute = false }).WaitForExit();
+            SetKey("InstallDirectory", pawz, "JavaHomeDirectory", home);
+            GraphAllControl control = new GraphAllControl();
+            Assert.Equal(1, control.start());
+            for (int i = 0; i < 100 && !File.Exists(home + "/done"); i++)
+                Thread.Sleep(100);
+            control.stop();
+            Assert.True(File.Exists(home + "/done"));
+        }
+
+        [Fact]
         public void StopAfterJavaHasGoneForgetsItsPid()
         {
             GraphAllControl control = StartWithStandIns();
