@@ -26,21 +26,21 @@ namespace PawzGraphAll
             rkey = Registry.LocalMachine;
             rkey = rkey.OpenSubKey(@"SOFTWARE\AlvoVel\PAWZserver");
             object odir = rkey.GetValue("InstallDirectory");
-            object ovalue = rkey.GetValue("JavaHomeDirectory");
+            object ojavahome = rkey.GetValue("JavaHomeDirectory");
             rkey.Close();
             string installpath = odir.ToString();
-            string installpath1;
-            string installpath0; ;
+            string quotedpath;
+            string trimmedpath; ;
             if (installpath.EndsWith(@"\"))
             {
-                installpath0 = installpath.Substring(0, installpath.Length - 1);
-                installpath1 = dq + installpath0 + dq;
+                trimmedpath = installpath.Substring(0, installpath.Length - 1);
+                quotedpath = dq + trimmedpath + dq;
             }
             else
-                installpath1 = dq + odir.ToString() + dq;
+                quotedpath = dq + odir.ToString() + dq;
 
-            if (ovalue != null)
-                javapath = ovalue.ToString();
+            if (ojavahome != null)
+                javapath = ojavahome.ToString();
 
             int len;
             if (javapath.Length == 0)
@@ -51,9 +51,9 @@ namespace PawzGraphAll
                 if (len > 1)
                 {
                     if (javapath[len - 1].Equals(Convert.ToChar(@"\")))
-                        exefile = ovalue.ToString() + @"bin\java.exe";
+                        exefile = ojavahome.ToString() + @"bin\java.exe";
                     else
-                        exefile = ovalue.ToString() + @"\bin\java.exe";
+                        exefile = ojavahome.ToString() + @"\bin\java.exe";
                 }
             }
 
@@ -61,7 +61,7 @@ namespace PawzGraphAll
                 exefile = "java.exe";
 
             java_pid = 0;
-            string sArguments = build_arguments(installpath1);
+            string sArguments = build_arguments(quotedpath);
 
             eventLog1.WriteEntry("Starting...,  " + exefile + " " + sArguments, EventLogEntryType.Information, 1);
 
@@ -105,11 +105,11 @@ namespace PawzGraphAll
             {
                 return 1;
             }
-            Process catproc;
+            Process childproc;
             try
             {
-                catproc = Process.GetProcessById(java_pid);
-                if (catproc == null)
+                childproc = Process.GetProcessById(java_pid);
+                if (childproc == null)
                 {
                     eventLog1.WriteEntry("Unable to stop child process, pid " + java_pid, EventLogEntryType.Warning, 6);
                     eventLog1 = null;
@@ -127,16 +127,16 @@ namespace PawzGraphAll
             int pid = 0;
             try
             {
-                catproc.Kill();
+                childproc.Kill();
                 pid = java_pid;
                 Thread.Sleep(500);
-                if (catproc.HasExited)
+                if (childproc.HasExited)
                 {
                     eventLog1.WriteEntry("Stopped child process, pid " + pid, EventLogEntryType.Information, 5);
                 }
                 else
                 {
-                    eventLog1.WriteEntry("Unable to stop child process, pid " + pid + " ExitCode: " + catproc.ExitCode, EventLogEntryType.Warning, 6);
+                    eventLog1.WriteEntry("Unable to stop child process, pid " + pid + " ExitCode: " + childproc.ExitCode, EventLogEntryType.Warning, 6);
                 }
             }
             catch (Exception e)
@@ -162,7 +162,7 @@ namespace PawzGraphAll
             string sArguments = String.Empty;
             string sJavaHeap = String.Empty;
             string sWebDirectory = String.Empty;
-            string sRawDataFile = String.Empty;
+            string sRawDataDirectory = String.Empty;
             string sLogFile = String.Empty;
             string sWriteFile = String.Empty;
 
@@ -181,39 +181,39 @@ namespace PawzGraphAll
 
 
 
-            object value1 = rkey.GetValue("Max Heap Size\\0");
-            object value2 = rkey.GetValue("Port_Graphall");
-            object value3 = rkey.GetValue("WebDirectory");
-            object value4 = rkey.GetValue("RawDataDirectory");
-            object value5 = rkey.GetValue("LogDirectory");
-            object value6 = rkey.GetValue("Port_PAWZ");
+            object heapValue = rkey.GetValue("Max Heap Size\\0");
+            object graphallPortValue = rkey.GetValue("Port_Graphall");
+            object webDirectoryValue = rkey.GetValue("WebDirectory");
+            object rawDataDirectoryValue = rkey.GetValue("RawDataDirectory");
+            object logDirectoryValue = rkey.GetValue("LogDirectory");
+            object pawzPortValue = rkey.GetValue("Port_PAWZ");
 
             rkey.Close();
 
-            if (value1 != null)
-                sJavaHeap = value1.ToString();
+            if (heapValue != null)
+                sJavaHeap = heapValue.ToString();
 
-            if (value4 != null)
+            if (rawDataDirectoryValue != null)
             {
-                if (value4.ToString().IndexOf(' ') > 0)
-                    sRawDataFile = dq + value4.ToString() + dq;
+                if (rawDataDirectoryValue.ToString().IndexOf(' ') > 0)
+                    sRawDataDirectory = dq + rawDataDirectoryValue.ToString() + dq;
                 else
-                    sRawDataFile = value4.ToString();
+                    sRawDataDirectory = rawDataDirectoryValue.ToString();
             }
                 
-            if (value3 != null)
+            if (webDirectoryValue != null)
             {
-                if (value3.ToString().IndexOf(' ') > 0)
-                    sWebDirectory = dq + value3.ToString() + dq;
+                if (webDirectoryValue.ToString().IndexOf(' ') > 0)
+                    sWebDirectory = dq + webDirectoryValue.ToString() + dq;
                 else
-                    sWebDirectory = value3.ToString();
+                    sWebDirectory = webDirectoryValue.ToString();
             }
                 
 
-            if(value5 != null)
+            if(logDirectoryValue != null)
             {
                 string StartTime = string.Format("{0:ddMMMyyyyMMM}", DateTime.Now);
-                sLogFile = value5.ToString() + "\\PAWZgraphall_Java_LOG_" + StartTime + ".txt";
+                sLogFile = logDirectoryValue.ToString() + "\\PAWZgraphall_Java_LOG_" + StartTime + ".txt";
 
                 if (sLogFile.IndexOf(' ') > 0)
                     sLogFile = dq + sLogFile + dq;
@@ -224,19 +224,19 @@ namespace PawzGraphAll
             
             sWriteFile = @dir + "\\pawz-server.txt";
 
-            if(value2 != null)
-                sReceiveDataPort = value2.ToString();
+            if(graphallPortValue != null)
+                sReceiveDataPort = graphallPortValue.ToString();
             else
                 sReceiveDataPort = "2105";
 
-            if (value6 != null)
-                sSendDataPort = value6.ToString();
+            if (pawzPortValue != null)
+                sSendDataPort = pawzPortValue.ToString();
             else
                 sSendDataPort = "1661";
 
 
 
-            sArguments = @sJavaHeap + "   -cp " + @sGraphallServerJar + "  " + sClass + "  " + sRawDataFile + "  " + sWebDirectory + "  " + sLogFile + "  " + sWriteFile + "  " + sReceiveDataPort + "  " + sSendDataPort;
+            sArguments = @sJavaHeap + "   -cp " + @sGraphallServerJar + "  " + sClass + "  " + sRawDataDirectory + "  " + sWebDirectory + "  " + sLogFile + "  " + sWriteFile + "  " + sReceiveDataPort + "  " + sSendDataPort;
 
             return sArguments;
         }
