@@ -19,7 +19,7 @@ namespace PawzGraphAll
             eventLog1.Source = "PawzGraphAllServer";
             eventLog1.Log = "Application";
 
-            char dq = Convert.ToChar("\"");
+            char dq = '"';
             string exefile = "";
             string javapath = "";
             RegistryKey rkey;
@@ -30,7 +30,7 @@ namespace PawzGraphAll
             rkey.Close();
             string installpath = odir.ToString();
             string quotedpath;
-            string trimmedpath; ;
+            string trimmedpath;
             if (installpath.EndsWith(@"\"))
             {
                 trimmedpath = installpath.Substring(0, installpath.Length - 1);
@@ -50,7 +50,7 @@ namespace PawzGraphAll
                 len = javapath.Length;
                 if (len > 1)
                 {
-                    if (javapath[len - 1].Equals(Convert.ToChar(@"\")))
+                    if (javapath[len - 1] == '\\')
                         exefile = ojavahome.ToString() + @"bin\java.exe";
                     else
                         exefile = ojavahome.ToString() + @"\bin\java.exe";
@@ -65,7 +65,7 @@ namespace PawzGraphAll
 
             eventLog1.WriteEntry("Starting...,  " + exefile + " " + sArguments, EventLogEntryType.Information, 1);
 
-            ProcessStartInfo processStartInfo = new ProcessStartInfo(@exefile);
+            ProcessStartInfo processStartInfo = new ProcessStartInfo(exefile);
             processStartInfo.Arguments = sArguments;
             processStartInfo.RedirectStandardOutput = true;
             processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -157,7 +157,7 @@ namespace PawzGraphAll
 
         public string build_arguments(string installpath)
         {
-            char dq = Convert.ToChar("\"");
+            char dq = '"';
 
             string sArguments = String.Empty;
             string sJavaHeap = String.Empty;
@@ -173,7 +173,7 @@ namespace PawzGraphAll
             string sReceiveDataPort = String.Empty;
             string sSendDataPort = String.Empty;
 
-            sGraphallServerJar = @dir + "\\jar\\graphallserver.jar";
+            sGraphallServerJar = dir + "\\jar\\graphallserver.jar";
 
             RegistryKey rkey;
             rkey = Registry.LocalMachine;
@@ -222,7 +222,7 @@ namespace PawzGraphAll
                 sLogFile = "C:\\pawz_graph_all.txt";
 
             
-            sWriteFile = @dir + "\\pawz-server.txt";
+            sWriteFile = dir + "\\pawz-server.txt";
 
             if(graphallPortValue != null)
                 sReceiveDataPort = graphallPortValue.ToString();
@@ -236,7 +236,7 @@ namespace PawzGraphAll
 
 
 
-            sArguments = @sJavaHeap + "   -cp " + @sGraphallServerJar + "  " + sClass + "  " + sRawDataDirectory + "  " + sWebDirectory + "  " + sLogFile + "  " + sWriteFile + "  " + sReceiveDataPort + "  " + sSendDataPort;
+            sArguments = sJavaHeap + "   -cp " + sGraphallServerJar + "  " + sClass + "  " + sRawDataDirectory + "  " + sWebDirectory + "  " + sLogFile + "  " + sWriteFile + "  " + sReceiveDataPort + "  " + sSendDataPort;
 
             return sArguments;
         }
@@ -252,7 +252,7 @@ namespace PawzGraphAll
 
                 if (java_process.HasExited)
                 {
-                    System.ServiceProcess.ServiceController ctrl = new System.ServiceProcess.ServiceController("PAWZGraphAll");
+                    ServiceController ctrl = new ServiceController("PAWZGraphAll");
                     string status = ctrl.Status.ToString();
                     ctrl = null;
                     if (status.Equals("Stopped") || status.Equals("Stopping"))
@@ -270,7 +270,7 @@ namespace PawzGraphAll
                     eventLog1.Close();
                     eventLog1 = null;
 
-                    System.ServiceProcess.ServiceController sc1 = new System.ServiceProcess.ServiceController("PAWZGraphAll");
+                    ServiceController sc1 = new ServiceController("PAWZGraphAll");
                     sc1.Stop();
                     sc1.Close();
                 }
