@@ -286,8 +286,6 @@ namespace PawzGraphAll
                 {
                     if (java_process.HasExited)
                         return;
-                    if (java_process.HasExited)
-                        return;
                 }
             }
             catch (Exception) { }
