@@ -169,11 +169,10 @@ namespace PawzGraphAll
             string sGraphallServerJar;
             string sClass = "com.alvovel.pawz.graphall.server.ServerMain";
 
-            string dir = installpath;
             string sReceiveDataPort = String.Empty;
             string sSendDataPort = String.Empty;
 
-            sGraphallServerJar = dir + "\\jar\\graphallserver.jar";
+            sGraphallServerJar = installpath + "\\jar\\graphallserver.jar";
 
             RegistryKey rkey;
             rkey = Registry.LocalMachine;
@@ -222,7 +221,7 @@ namespace PawzGraphAll
                 sLogFile = "C:\\pawz_graph_all.txt";
 
             
-            sWriteFile = dir + "\\pawz-server.txt";
+            sWriteFile = installpath + "\\pawz-server.txt";
 
             if(graphallPortValue != null)
                 sReceiveDataPort = graphallPortValue.ToString();
